@@ -265,3 +265,6 @@ internal sealed class ElevLink : IDisposable
     public event Action<bool>? DownDone;
     public event Action? Failed;
 }
+
+/// <summary>One op as the helper reads it: a JSON object on its own line.</summary>
+internal sealed record Envelope<T>(T Op);

@@ -18,7 +18,9 @@ static class Program
     {
         // let Windows handle DPI: the WebView2 is an unmanaged child, and WinForms scaling+embedded-HWND
         // is a fragile combination
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Only the first stack frame is kept so each exception stays one log line.
