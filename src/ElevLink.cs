@@ -126,8 +126,9 @@ internal sealed class ElevLink : IDisposable
             if (connected && pipe is { IsConnected: true } && writer != null) return true;
         }
         // The SID goes to the helper as its second argument. It is an empty string when the
-        // identity has no user SID.
-        var sid = WindowsIdentity.GetCurrent().User?.Value ?? "";
+        // identity has no user SID, and off Windows, where no Windows identity can be read.
+        var sid = Environment.OSVersion.Platform == PlatformID.Win32NT
+            ? WindowsIdentity.GetCurrent().User?.Value ?? "" : "";
         try
         {
             if (!File.Exists(exePath)) throw new FileNotFoundException("NorvinexElev.exe");
@@ -185,7 +186,7 @@ internal sealed class ElevLink : IDisposable
         {
             // leaveOpen keeps disposal of the pipe with the owners of the field, not with the
             // reader.
-            using var r = new StreamReader(c, Encoding.UTF8, true, -1, leaveOpen: true);
+            using var r = new StreamReader(c, Encoding.UTF8, true, 1024, leaveOpen: true);
             string? line;
             while ((line = r.ReadLine()) != null)
             {
