@@ -18,6 +18,8 @@ public class ElevLinkTests
         link.DownDone += ok => replies.Add("downdone " + ok);
         string Next() => replies.TryTake(out var reply, Wait) ? reply : "timed out";
 
+        // Dropped with no helper running: a helper launched for it would answer downdone False first.
+        link.SendIfConnected("down");
         link.Send("up");
         Assert.Equal("line tunnel up", Next());
         link.Send("up");
