@@ -67,15 +67,26 @@ public class MainFormTests
     [Fact]
     public void KeyIsStoredProtectedAndShownAgain()
     {
-        Registry.CurrentUser.CreateSubKey(@"Software\VelvaRio").DeleteValue("WgKey", false);
-        string first;
-        using (var form = new MainForm()) first = ShownKey(form);
-        Assert.True(SecretStore.TryUnprotect(StoredBlob(), out var priv));
-        Assert.Equal(first, WgKeygen.PublicFromPrivate(priv));
-        using (var form = new MainForm()) Assert.Equal(first, ShownKey(form));
+        // The test runs as the user whose key the program keeps, so that key is put back after it.
+        var saved = StoredBlob();
+        try
+        {
+            Registry.CurrentUser.CreateSubKey(@"Software\VelvaRio").DeleteValue("WgKey", false);
+            string first;
+            using (var form = new MainForm()) first = ShownKey(form);
+            Assert.True(SecretStore.TryUnprotect(StoredBlob(), out var priv));
+            Assert.Equal(first, WgKeygen.PublicFromPrivate(priv));
+            using (var form = new MainForm()) Assert.Equal(first, ShownKey(form));
 
-        Registry.SetValue(@"HKEY_CURRENT_USER\Software\VelvaRio", "WgKey", "not a blob");
-        using (var form = new MainForm()) Assert.NotEqual(first, ShownKey(form));
-        Assert.True(SecretStore.TryUnprotect(StoredBlob(), out _));
+            Registry.SetValue(@"HKEY_CURRENT_USER\Software\VelvaRio", "WgKey", "not a blob");
+            using (var form = new MainForm()) Assert.NotEqual(first, ShownKey(form));
+            Assert.True(SecretStore.TryUnprotect(StoredBlob(), out _));
+        }
+        finally
+        {
+            using var reg = Registry.CurrentUser.CreateSubKey(@"Software\VelvaRio");
+            if (string.IsNullOrEmpty(saved)) reg.DeleteValue("WgKey", false);
+            else reg.SetValue("WgKey", saved);
+        }
     }
 }
