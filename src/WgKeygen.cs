@@ -49,10 +49,10 @@ static class WgKeygen
             var B = Mod(x2 - z2); var BB = B * B % P;
             var E = Mod(AA - BB);
             var C = Mod(x3 + z3);
-            var D = Mod(x3 - z3) * A % P;
-            var dac = C * B % P;
-            x3 = Mod((D + dac) * (D + dac));
-            z3 = Mod(x1 * (D - dac) * (D - dac));
+            var DA = Mod(x3 - z3) * A % P;
+            var CB = C * B % P;
+            x3 = Mod((DA + CB) * (DA + CB));
+            z3 = Mod(x1 * (DA - CB) * (DA - CB));
             x2 = AA * BB % P;
             // A24 is (486662 - 2) / 4 for Curve25519.
             z2 = Mod(E * Mod(AA + A24 * E));
