@@ -71,7 +71,7 @@ internal sealed class ElevLink : IDisposable
     {
         // Each pump run uses a fresh pipe name. A connection made by an earlier run is still
         // reused, because EnsureAsync checks the live pipe before launching anything.
-        var nonce = "norvinex-elev-" + Guid.NewGuid().ToString("N");
+        var pipeName = "norvinex-elev-" + Guid.NewGuid().ToString("N");
         for (;;)
         {
             Item it;
@@ -90,7 +90,7 @@ internal sealed class ElevLink : IDisposable
             // Conditional ops are dropped here, before EnsureAsync, so they never trigger a helper
             // launch.
             if (it is { OnlyIfConnected: true } && !Connected) continue;
-            if (!await EnsureAsync(nonce)) return;
+            if (!await EnsureAsync(pipeName)) return;
             try
             {
                 var w = writer!;
@@ -118,7 +118,7 @@ internal sealed class ElevLink : IDisposable
     /// Launch + connect the helper once per connection; reuse while the pipe is alive.
     /// Only ever called from PumpAsync, so launch attempts are already serialized.
     /// </summary>
-    private async Task<bool> EnsureAsync(string nonce)
+    private async Task<bool> EnsureAsync(string pipeName)
     {
         lock (gate)
         {
@@ -136,9 +136,9 @@ internal sealed class ElevLink : IDisposable
             {
                 UseShellExecute = true, Verb = "runas",   // UAC prompt
                 CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden,
-                Arguments = $"\"{nonce}\" \"{sid}\"",
+                Arguments = $"\"{pipeName}\" \"{sid}\"",
             });
-            Program.TryGuiLog("gui| helper launched (UAC accepted) pipe=" + nonce);
+            Program.TryGuiLog("gui| helper launched (UAC accepted) pipe=" + pipeName);
         }
         catch (Exception ex)
         {
@@ -151,7 +151,7 @@ internal sealed class ElevLink : IDisposable
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(120);   // covers UAC-prompt dwell
         while (DateTime.UtcNow < deadline)
         {
-            var c = new NamedPipeClientStream(".", nonce,
+            var c = new NamedPipeClientStream(".", pipeName,
                 PipeDirection.InOut, PipeOptions.Asynchronous);
             try
             {
